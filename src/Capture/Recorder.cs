@@ -276,9 +276,7 @@ namespace Reel.Capture
             long lastLimits = 0;
             // One frame is 10,000,000 / fps units. For example, at 30 fps that is 333,333.
             long duration = 10000000L / _fps;
-            RectI source = _target.Region;
-            source.W = _cw;
-            source.H = _ch;
+            RectI source = _target.Region with { W = _cw, H = _ch };
             int seen = 0;
             try
             {
@@ -362,7 +360,7 @@ namespace Reel.Capture
                                 // One spare pixel is allowed in each direction, because _cw and
                                 // _ch were rounded down to even values.
                                 same = bounds.W >= _cw && bounds.H >= _ch && bounds.W <= _cw + 1 && bounds.H <= _ch + 1;
-                                if (same) { bounds.W = _cw; bounds.H = _ch; }
+                                if (same) bounds = bounds with { W = _cw, H = _ch };
                                 source = bounds;
                             }
                         }
@@ -442,8 +440,8 @@ namespace Reel.Capture
                                 double boost = Math.Clamp(ScreenAt(source.X + _cw / 2, source.Y + _ch / 2).Scale, 1, 3);
                                 if (_cfg.Highlight && onCanvas)
                                 {
-                                    Pixels.Ring(canvas, _cw * 4, _cw, _ch, ptr.X - source.X, ptr.Y - source.Y, 24 * boost, 24 * boost, 0xFFD23FU, 0.16);
-                                    Pixels.Ring(canvas, _cw * 4, _cw, _ch, ptr.X - source.X, ptr.Y - source.Y, 25 * boost, 3 * boost, 0xFFC400U, 0.85);
+                                    Pixels.Ring(canvas, _cw * 4, _cw, _ch, ptr.X - source.X, ptr.Y - source.Y, 24 * boost, 24 * boost, 0xFFD23F, 0.16);
+                                    Pixels.Ring(canvas, _cw * 4, _cw, _ch, ptr.X - source.X, ptr.Y - source.Y, 25 * boost, 3 * boost, 0xFFC400, 0.85);
                                 }
                                 lock (_clicks)
                                     foreach (var (t, x, y, right) in _clicks)
@@ -452,7 +450,7 @@ namespace Reel.Capture
                                         // to 36 pixels, times boost, and fades from 0.9 to 0.
                                         double age = (now - t) / RippleSeconds;
                                         if (age < 0 || age > 1) continue;
-                                        Pixels.Ring(canvas, _cw * 4, _cw, _ch, x - source.X, y - source.Y, (10 + 26 * age) * boost, 3.5 * boost, right ? 0x3BA7FFU : 0xFFB020U, 0.9 * (1 - age));
+                                        Pixels.Ring(canvas, _cw * 4, _cw, _ch, x - source.X, y - source.Y, (10 + 26 * age) * boost, 3.5 * boost, right ? 0x3BA7FF : 0xFFB020, 0.9 * (1 - age));
                                     }
                                 if (_cfg.Pointer && onCanvas)
                                     pointer.Draw(ptr, canvas, _cw * 4, _cw, _ch, source);
