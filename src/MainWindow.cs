@@ -6,6 +6,8 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using Mint.Client;
+using Reel.Capture;
+using Reel.Core;
 using Reel.Ui;
 
 namespace Reel;

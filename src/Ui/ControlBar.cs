@@ -22,7 +22,7 @@ namespace Reel.Ui
 
         public event Action PauseClicked, StopClicked, DiscardClicked;
 
-        public ControlBar() : base(passThroughMouse: false, activate: true)
+        public ControlBar() : base(clickThrough: false, hideFromCapture: true)
         {
             _dot = new Ellipse {Width = 10, Height = 10, Fill = Brushes.Red, VerticalAlignment = VerticalAlignment.Center};
             _time = Text("0:00", 15, true);
@@ -145,7 +145,7 @@ namespace Reel.Ui
         public void Update(RecState state, RecorderStats s)
         {
             bool paused = state == RecState.Paused;
-            bool saving = state is RecState.Finalizing or RecState.Cancelling;
+            bool saving = state == RecState.Finishing;
             _time.Text = Fmt.Clock(s.Seconds);
             _size.Text = Fmt.Size(s.Bytes);
             _pauseGlyph.Text = paused ? "\uE768" : "\uE769";

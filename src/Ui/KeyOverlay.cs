@@ -16,7 +16,7 @@ namespace Reel.Ui
         private readonly DispatcherTimer _hide = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1.5) };
         private readonly List<(string Text, DateTime At)> _recent = new List<(string, DateTime)>();
 
-        public KeyOverlay() : base(passThroughMouse: true, activate: false)
+        public KeyOverlay() : base(clickThrough: true, hideFromCapture: false)
         {
             _text = new TextBlock { FontSize = 22, FontWeight = FontWeights.SemiBold, Foreground = Brushes.White };
             SizeToContent = SizeToContent.WidthAndHeight;

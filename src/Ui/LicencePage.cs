@@ -127,13 +127,13 @@ public sealed class LicencePage : PageBase
         // colour once it cannot run.
         _state.Foreground = st.State == LicenceState.Licensed ? (Brush)Kit.Good : st.CanRun ? Kit.Accent : Kit.Watch;
 
-        // Trial, TrialExpired and Licensed get their own text. Any other state falls to the last
+        // Trial, TrialEnded and Licensed get their own text. Any other state falls to the last
         // arm, which adds that the app has stopped.
         _message.Text = st.State switch
         {
             _ when st.State == LicenceState.Trial =>
                 "Everything is unlocked during the trial, with no watermark on what you record. When it ends, Reel stops working and opens only this page until a licence key is entered.",
-            _ when st.State == LicenceState.TrialExpired =>
+            _ when st.State == LicenceState.TrialEnded =>
                 "The trial has ended, so Reel has stopped working: recording, the quick editor, exporting and the library are closed, and Reel's keyboard shortcuts have been given back to Windows. " +
                 "Enter a licence key, or buy one, to carry on. Everything you recorded is still in your recordings folder and plays in any video player.",
             _ when st.State == LicenceState.Licensed => st.Message,

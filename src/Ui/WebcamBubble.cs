@@ -28,7 +28,7 @@ namespace Reel.Ui
         private bool _pending;
 
         /// <param name="area">The recorded area.</param>
-        public WebcamBubble(Settings cfg, RectI area) : base(passThroughMouse: false, activate: false)
+        public WebcamBubble(Settings cfg, RectI area) : base(clickThrough: false, hideFromCapture: false)
         {
             _area = area;
             _round = cfg.WebcamRound;
