@@ -30,7 +30,10 @@ public sealed class MintClient(MintOptions options)
     // The record as last read, so deleting the file while running does not start a new trial.
     (DateTimeOffset Start, DateTimeOffset Latest)? _seen;
 
-    string TrialFile => Path.Combine(options.DataDirectory, "trial");
+    // The record is kept in the data folder and again in one per-user place, so moving the data
+    // folder (REEL_DATA_DIR) or emptying it does not start a new trial.
+    string[] TrialFiles => [Path.Combine(options.DataDirectory, "trial"),
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "Mint", options.Product + ".trial")];
 
     public LicenceStatus GetStatus()
     {
@@ -38,22 +41,27 @@ public sealed class MintClient(MintOptions options)
         {
             var now = DateTimeOffset.UtcNow;
             var record = _seen ?? (now, now);
-            if (File.Exists(TrialFile))
+            foreach (var file in TrialFiles.Where(File.Exists))
             {
                 // A record that does not read back as written ends the trial: garbling it must
                 // not be a way to start a new one.
-                var lines = File.ReadAllLines(TrialFile);
+                var lines = File.ReadAllLines(file);
                 if (lines.Length != 2 || !TryRead(lines[0], out var start) || !TryRead(lines[1], out var latest) || start > latest)
                     return new LicenceStatus(LicenceState.TrialEnded, "The trial record on this PC could not be read, so the trial has ended.");
-                record = (start, latest);
+                // The earliest start and the latest time seen in either record count.
+                if (start < record.Start) record.Start = start;
+                if (latest > record.Latest) record.Latest = latest;
             }
             // Days are counted to the latest time ever seen, so a clock set back gives none back.
             if (now > record.Latest) record.Latest = now;
             _seen = record;
-            Directory.CreateDirectory(options.DataDirectory);
-            // Written beside and moved over, so a crash mid-write cannot leave a garbled record.
-            File.WriteAllLines(TrialFile + ".tmp", [record.Start.ToString("O"), record.Latest.ToString("O")]);
-            File.Move(TrialFile + ".tmp", TrialFile, true);
+            foreach (var file in TrialFiles)
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(file)!);
+                // Written beside and moved over, so a crash mid-write cannot leave a garbled record.
+                File.WriteAllLines(file + ".tmp", [record.Start.ToString("O"), record.Latest.ToString("O")]);
+                File.Move(file + ".tmp", file, true);
+            }
 
             var left = options.TrialDays - (int)(record.Latest - record.Start).TotalDays;
             return left > 0
