@@ -282,7 +282,7 @@ public sealed class App : Application
     }
 
     /// <summary>Ends the program; a recording under way is stopped and saved first.</summary>
-    public static void Quit()
+    static void Quit()
     {
         _quitting = true;
         _window.Quitting = true;

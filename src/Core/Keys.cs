@@ -25,7 +25,7 @@ public static class Keys
     /// <summary>F1 to F24.</summary>
     public static bool IsFunction(int vk) => vk is >= 0x70 and <= 0x87;
 
-    public static string Name(int vk) => vk switch
+    static string Name(int vk) => vk switch
     {
         >= 0x30 and <= 0x39 or >= 0x41 and <= 0x5A => ((char)vk).ToString(),
         >= 0x70 and <= 0x87 => $"F{vk - 0x6F}",
