@@ -8,18 +8,23 @@ namespace Reel.Ui;
 
 public static partial class Kit
 {
+    // The dictionary the styles take their colours from, once AddStyles has filled it.
+    static ResourceDictionary? _styled;
+
     /// <summary>
     /// Puts the styles the pages look up (Nav, Tile, Ghost, Pill, and Primary for Btn) into the
-    /// application's resources, with Kit's brushes under "Kit.Bg", "Kit.Fg"... beside them.
+    /// application's resources, with copies of Kit's colours under "Kit.Bg", "Kit.Fg"... beside them.
     /// </summary>
     public static void AddStyles(ResourceDictionary resources)
     {
-        // A brush set straight into a style is frozen with it and could no longer be recoloured,
-        // so the styles refer to the brushes as dynamic resources instead.
-        for (int i = 0; i < All.Length; i++) resources["Kit." + Names[i]] = All[i];
+        // A dictionary the application owns, like a style, freezes the brushes put into it, and
+        // Kit's own must stay free to be recoloured. So the styles refer to copies as dynamic
+        // resources, and a theme change puts new copies in their place.
+        _styled = resources;
+        Publish();
 
         var nav = Make(typeof(RadioButton), NavTree(), (Control.BackgroundProperty, Brushes.Transparent), (Control.ForegroundProperty, "Dim"),
-            (Control.PaddingProperty, new Thickness(12, 9, 12, 9)), (Control.FontSizeProperty, 14.0), (Control.CursorProperty, Cursors.Hand));
+            (Control.BorderThicknessProperty, new Thickness(0)), (Control.PaddingProperty, new Thickness(12, 9, 12, 9)), (Control.FontSizeProperty, 14.0), (Control.CursorProperty, Cursors.Hand));
         When(nav, UIElement.IsMouseOverProperty, true, (Control.ForegroundProperty, "Fg"));
         When(nav, RadioButton.IsCheckedProperty, true, (Control.BackgroundProperty, "Panel2"), (Control.ForegroundProperty, "Fg"), (Control.FontWeightProperty, FontWeights.SemiBold));
         resources["Nav"] = nav;
@@ -50,6 +55,13 @@ public static partial class Kit
         When(pill, RadioButton.IsCheckedProperty, true, (Control.BackgroundProperty, "Accent"), (Control.BorderBrushProperty, "Accent"), (Control.ForegroundProperty, Brushes.White));
         When(pill, UIElement.IsEnabledProperty, false, (UIElement.OpacityProperty, 0.45));
         resources["Pill"] = pill;
+    }
+
+    // The copies in the dictionary are frozen, so a new colour means new copies.
+    static void Publish()
+    {
+        if (_styled == null) return;
+        for (int i = 0; i < All.Length; i++) _styled["Kit." + Names[i]] = new SolidColorBrush(All[i].Color);
     }
 
     // A string value names one of Kit's brushes.
