@@ -2,6 +2,7 @@ using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Interop;
 using System.Windows.Threading;
+using Microsoft.Win32;
 using Reel.Capture;
 using Reel.Core;
 using Reel.Ui;
@@ -59,6 +60,20 @@ public sealed class App : Application
         Kit.ApplyTheme(Cfg.Theme);
         var recovered = Library.Recover(Data);
         SettingsPage.AutostartFirstRun();
+        // While the theme follows Windows, a change of Windows' app theme applies at once.
+        SystemEvents.UserPreferenceChanged += (_, e) =>
+        {
+            if (e.Category == UserPreferenceCategory.General)
+                app.Dispatcher.BeginInvoke(() => { if (Cfg.Theme is not ("light" or "dark")) Kit.ApplyTheme(Cfg.Theme); });
+        };
+
+        // A message-only window receives the shortcuts, whether or not the main window exists.
+        // They are registered before the window is built, so its pages show how that went.
+        _keys = new HwndSource(new HwndSourceParameters("Reel shortcuts") { ParentWindow = new nint(-3), WindowStyle = 0 });
+        _keys.AddHook(OnMessage);
+        _licensed = Licensing.Full;
+        RegisterHotkeys();
+        Licensing.Changed += () => app.Dispatcher.BeginInvoke(RegisterHotkeys);
 
         _window = new MainWindow();
         if (!tray) _window.Show();
@@ -72,13 +87,6 @@ public sealed class App : Application
         if (recovered.Count > 0)
             Tell($"Reel found {(recovered.Count == 1 ? "a recording" : $"{recovered.Count} recordings")} that stopped when Reel last closed unexpectedly, and saved what was recorded to the library.", false);
 
-        // A message-only window receives the shortcuts, whether or not the main window exists.
-        _keys = new HwndSource(new HwndSourceParameters("Reel shortcuts") { ParentWindow = new nint(-3), WindowStyle = 0 });
-        _keys.AddHook(OnMessage);
-        _licensed = Licensing.Full;
-        RegisterHotkeys();
-        Licensing.Changed += () => app.Dispatcher.BeginInvoke(RegisterHotkeys);
-
         var timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(200) };
         timer.Tick += (_, _) => Tick();
         timer.Start();
@@ -89,6 +97,8 @@ public sealed class App : Application
     {
         edit(Cfg);
         Data.SaveSettings(Cfg);
+        // A save ends a shortcut being recorded in Settings, so the shortcuts come back as saved.
+        _suspended = false;
         RegisterHotkeys();
         Kit.ApplyTheme(Cfg.Theme);
         StateChanged?.Invoke();
@@ -121,7 +131,8 @@ public sealed class App : Application
             _area = target.Region;
             _frame = new RegionFrame(_area);
             _frame.Show();
-            if (Cfg.Webcam)
+            // As on the Record page, the camera is off while none is connected.
+            if (Cfg.Webcam && CameraFeed.Devices().Count > 0)
             {
                 _bubble = new WebcamBubble(Cfg, _area);
                 _bubble.Changed += (size, x, y) => Change(s => (s.WebcamSize, s.WebcamX, s.WebcamY) = (size, x, y));
