@@ -35,7 +35,10 @@ public static class Probe
         }
         if (video < 0) throw new InvalidDataException("The file has no video in it.");
 
-        var duration = reader.GetPresentationAttribute(SourceReaderIndex.MediaSource, PresentationDescriptorAttributeKeys.Duration) / 10_000_000.0;
+        // A file that does not store its length, such as one cut short, gives 0: unknown.
+        double duration;
+        try { duration = reader.GetPresentationAttribute(SourceReaderIndex.MediaSource, PresentationDescriptorAttributeKeys.Duration) / 10_000_000.0; }
+        catch { duration = 0; }
         var keys = new List<double>();
         if (keyframes)
         {

@@ -224,13 +224,22 @@ public sealed unsafe class IMFSourceReader : ComWrapper
         finally { PropVariantClear((nint)variant); }
     }
 
+    /// <summary>A read that fails comes back as SourceReaderFlag.Error with no sample, which is how the callers learn of it.</summary>
     public IMFSample? ReadSample(SourceReaderIndex streamIndex, int controlFlags, out int actualStreamIndex,
         out SourceReaderFlag streamFlags, out long timestamp)
     {
-        R.ReadSample((int)streamIndex, controlFlags, out actualStreamIndex, out var flags, out var time, out var sample);
-        streamFlags = (SourceReaderFlag)flags;
-        timestamp = unchecked((long)time);
-        return sample is null ? null : new IMFSample(sample);
+        try
+        {
+            R.ReadSample((int)streamIndex, controlFlags, out actualStreamIndex, out var flags, out var time, out var sample);
+            streamFlags = (SourceReaderFlag)flags;
+            timestamp = unchecked((long)time);
+            return sample is null ? null : new IMFSample(sample);
+        }
+        catch (COMException)
+        {
+            (actualStreamIndex, streamFlags, timestamp) = ((int)streamIndex, SourceReaderFlag.Error, 0);
+            return null;
+        }
     }
 
     [DllImport("ole32.dll", ExactSpelling = true)]
