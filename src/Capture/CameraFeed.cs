@@ -92,7 +92,7 @@ public sealed class CameraFeed : IDisposable
 
     private unsafe void Run(string id, ManualResetEventSlim opened)
     {
-        IMFSourceReader reader;
+        IMFSourceReader? reader = null;
         try
         {
             reader = Open(id);
@@ -100,6 +100,8 @@ public sealed class CameraFeed : IDisposable
         }
         catch (Exception e)
         {
+            // A camera whose format can't be read is released here, or it would stay on.
+            reader?.Dispose();
             Error = e.Message;
             Log.Write("Opening the camera: " + e.Message);
             return;

@@ -78,7 +78,9 @@ public sealed class InputWatcher : IDisposable
             else if (wParam is WM_KEYDOWN or WM_SYSKEYDOWN && vk != _held)
             {
                 _held = vk;
-                int mods = (Down(0x11) ? Settings.ModCtrl : 0) | (Down(0x12) ? Settings.ModAlt : 0)
+                // AltGr arrives as left Ctrl with right Alt; what it types is typing, not a shortcut.
+                bool altGr = Down(0xA2) && Down(0xA5);
+                int mods = (Down(0x11) && !altGr ? Settings.ModCtrl : 0) | (Down(0x12) && !altGr ? Settings.ModAlt : 0)
                          | (Down(0x10) ? Settings.ModShift : 0) | (Down(0x5B) || Down(0x5C) ? Settings.ModWin : 0);
                 if (Shows(mods, vk, _allKeys)) Key?.Invoke(new KeyStroke(mods, vk));
             }

@@ -29,8 +29,9 @@ public sealed unsafe class ScreenGrabber : IDisposable
     }
 
     /// <summary>
-    /// Fills dest with the region's BGRA pixels and says whether a new picture arrived. Without one,
-    /// dest is left alone unless force asks for the latest picture. Parts on no screen are black.
+    /// Fills dest with the region's BGRA pixels and says whether it did: when a new picture arrived,
+    /// or when force asks for the latest one. Otherwise dest is left alone. Parts on no screen are
+    /// black.
     /// </summary>
     public bool Grab(RectI region, byte* dest, int stride, bool force)
     {
@@ -46,7 +47,7 @@ public sealed unsafe class ScreenGrabber : IDisposable
         long covered = _outputs.Where(o => o.Has).Sum(o => { var p = o.Bounds.Intersect(region); return (long)p.W * p.H; });
         if (covered < (long)region.W * region.H) Pixels.Fill(dest, stride, region.W, region.H, 0xFF000000);
         foreach (var o in _outputs) o.CopyTo(region, dest, stride);
-        return fresh;
+        return true;
     }
 
     private void Open()
@@ -109,6 +110,9 @@ public sealed unsafe class ScreenGrabber : IDisposable
                 catch (SharpGenException) { return false; }
                 _rotation = _dup.Description.Rotation;
                 Bounds = Desktop(dxgi);
+                // The picture kept so far may be of the old mode, so the screen has none until the
+                // new duplication gives one.
+                Has = false;
             }
             var result = _dup.AcquireNextFrame(wait, out var info, out var resource);
             if (result == Vortice.DXGI.ResultCode.WaitTimeout) return false;

@@ -66,7 +66,7 @@ public static class Native
     public const uint PM_NOREMOVE = 0;
     public const uint CREATE_WAITABLE_TIMER_HIGH_RESOLUTION = 0x2, TIMER_ALL_ACCESS = 0x1F0003, INFINITE = 0xFFFFFFFF;
     private const uint MONITORINFOF_PRIMARY = 0x1;
-    private const int DWMWA_EXTENDED_FRAME_BOUNDS = 9, DWMWA_CLOAKED = 14;
+    private const int DWMWA_EXTENDED_FRAME_BOUNDS = 9, DWMWA_CLOAKED = 14, GWL_EXSTYLE = -20, WS_EX_TOOLWINDOW = 0x80;
 
     [DllImport("user32.dll")] public static extern bool GetCursorInfo(ref CURSORINFO info);
     [DllImport("user32.dll")] public static extern bool GetIconInfo(nint icon, out ICONINFO info);
@@ -94,6 +94,8 @@ public static class Native
     [DllImport("user32.dll", CharSet = CharSet.Unicode)] private static extern int GetWindowTextW(nint hwnd, StringBuilder text, int max);
     [DllImport("user32.dll")] private static extern uint GetWindowThreadProcessId(nint hwnd, out uint pid);
     [DllImport("user32.dll")] private static extern bool EnumWindows(WindowEnumProc proc, nint data);
+    [DllImport("user32.dll")] private static extern nint GetShellWindow();
+    [DllImport("user32.dll")] private static extern int GetWindowLongW(nint hwnd, int index);
     [DllImport("user32.dll")] private static extern bool EnumDisplayMonitors(nint dc, nint clip, MonitorEnumProc proc, nint data);
     [DllImport("user32.dll")] private static extern bool GetMonitorInfoW(nint monitor, ref MONITORINFO info);
     [DllImport("shcore.dll")] private static extern int GetDpiForMonitor(nint monitor, int type, out uint dpiX, out uint dpiY);
@@ -144,16 +146,18 @@ public static class Native
     })!;
 
     /// <summary>
-    /// Top-level windows a person can see, topmost first. Reel's own, cloaked ones (other virtual
-    /// desktops, suspended store apps), minimised ones and those without a title or size are left out.
+    /// Top-level windows a person can see, topmost first. Reel's own, the desktop, tool windows
+    /// (palettes, click-through overlays), cloaked ones (other virtual desktops, suspended store
+    /// apps), minimised ones and those without a title or size are left out.
     /// </summary>
     public static List<TopWindow> VisibleWindows()
     {
         var list = new List<TopWindow>();
         uint me = (uint)Environment.ProcessId;
+        nint desktop = GetShellWindow();
         EnumWindows((h, _) =>
         {
-            if (!IsWindowVisible(h) || IsIconic(h)) return true;
+            if (!IsWindowVisible(h) || IsIconic(h) || h == desktop || (GetWindowLongW(h, GWL_EXSTYLE) & WS_EX_TOOLWINDOW) != 0) return true;
             GetWindowThreadProcessId(h, out uint pid);
             if (pid == me) return true;
             if (DwmGetWindowAttribute(h, DWMWA_CLOAKED, out int cloaked, sizeof(int)) == 0 && cloaked != 0) return true;
