@@ -1,7 +1,9 @@
 using System.IO.Pipes;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Windows;
 using System.Windows.Controls;
+using Microsoft.Win32.SafeHandles;
 using Mint.Client;
 using Reel.Capture;
 using Reel.Core;
@@ -53,6 +55,9 @@ public static class Program
         {
             using var pipe = new NamedPipeClientStream(".", name, PipeDirection.InOut, PipeOptions.CurrentUserOnly);
             pipe.Connect(5000);
+            // Windows lets only the copy just started take the foreground, so it lets the running
+            // one bring its window or picker forward.
+            if (GetNamedPipeServerProcessId(pipe.SafePipeHandle, out var pid)) AllowSetForegroundWindow(pid);
             using var reader = new StreamReader(pipe);
             using var writer = new StreamWriter(pipe) { AutoFlush = true };
             writer.WriteLine(command);
@@ -64,6 +69,12 @@ public static class Program
             return 1;
         }
     }
+
+    [DllImport("kernel32.dll")]
+    static extern bool GetNamedPipeServerProcessId(SafePipeHandle pipe, out uint pid);
+
+    [DllImport("user32.dll")]
+    static extern bool AllowSetForegroundWindow(uint pid);
 
     static void Listen(string name, App app)
     {
