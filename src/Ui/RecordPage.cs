@@ -207,7 +207,8 @@ public sealed class RecordPage : PageBase
             videoCard);
 
         // Reloads only while visible; Shown reloads everything when the page is opened again.
-        App.StateChanged += () => { if (IsVisible) Load(); };
+        // While _loading is set (Load itself, or a slider's save) the change came from this page.
+        App.StateChanged += () => { if (IsVisible && !_loading) Load(); };
         App.LibraryChanged += () => { if (IsVisible) LoadRecent(); };
 
         // Ten meter updates a second; the timer runs only between Shown and Hidden.
@@ -272,7 +273,9 @@ public sealed class RecordPage : PageBase
         _cameras = CameraFeed.Devices();
         Load();
         LoadRecent();
-        ApplyMonitors();
+        // The page joins the visual tree only at the next layout pass, so IsVisible is still false
+        // here; the monitors start once it has been laid out.
+        Dispatcher.BeginInvoke(DispatcherPriority.Loaded, new Action(ApplyMonitors));
         _meterTimer.Start();
     }
 
