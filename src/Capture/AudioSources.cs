@@ -198,9 +198,11 @@ public sealed class AudioSource : IDisposable
         Error = e.Exception.Message;
         _retryAt = Environment.TickCount64 + 1000;
         var dead = _capture; _capture = null;
+        // The endpoint goes with it, since Open takes a new one.
+        var gone = _device; _device = null;
         // Disposing from inside its own stopped event could block the capture thread, so it is
         // handed to the pool.
-        ThreadPool.QueueUserWorkItem(_ => { try { dead?.Dispose(); } catch { } });
+        ThreadPool.QueueUserWorkItem(_ => { try { dead?.Dispose(); } catch { } try { gone?.Dispose(); } catch { } });
     }
 
     void OnData(object? sender, WaveInEventArgs e)

@@ -56,6 +56,7 @@ namespace Reel.Capture
         private long _pauseStarted;
         private volatile bool _stop, _paused;
         private volatile bool _discard;
+        private int _stopping; // set once by the first Stop, so a second caller starts no second Finish
         private volatile int _restart; // a failed writer was replaced; start the clock again
         private readonly List<(double t, int x, int y, bool right)> _clicks = [];
         private StopReason _reason = StopReason.User;
@@ -228,6 +229,7 @@ namespace Reel.Capture
         public void Stop(StopReason reason = StopReason.User, string message = "")
         {
             if (State is not (RecState.Recording or RecState.Paused)) return;
+            if (Interlocked.Exchange(ref _stopping, 1) != 0) return;
             // Stopping while paused closes the open pause first, so _endTicks leaves out the
             // paused time.
             if (_paused) { _pausedTicks += _wall.ElapsedTicks - _pauseStarted; _pauseStarted = 0; }
@@ -267,7 +269,7 @@ namespace Reel.Capture
             byte[] spare = null;
             byte[] scaled = _w != _cw || _h != _ch ? new byte[_w * _h * 4] : null;
             byte[] dst = null;
-            IMFMediaBuffer last = null;
+            IMFMediaBuffer last = null, pending = null;
             PointerPainter.State lastPtr = default;
             bool hadClicks = false;
             bool force = true;
@@ -332,7 +334,7 @@ namespace Reel.Capture
                     {
                         // Overdue frames repeat the last picture, so the file keeps time.
                         Interlocked.Add(ref _dropped, owed - frame);
-                        for (; frame < owed && last != null; frame++)
+                        for (; frame < owed && last != null && seen == _restart; frame++)
                         {
                             Write(last, frame * 10000000L / _fps, duration);
                             Interlocked.Increment(ref _frames);
@@ -340,11 +342,14 @@ namespace Reel.Capture
                         // With no picture to repeat yet, numbering starts again at 0 instead of
                         // leaving a gap in the timestamps.
                         if (last == null) frame = 0;
+                        // A writer restarted during the repeats starts over at the top with the new clock.
+                        if (seen != _restart) continue;
                     }
                     long t0 = Stopwatch.GetTimestamp();
 
                     // A window that kept its size is captured as it is; one that changed size is fitted onto the frame.
-                    bool same = true;
+                    // A minimized window keeps its last bounds, so same is measured on them.
+                    bool same = source.W == _cw && source.H == _ch;
                     if (_target.Mode == RecordMode.Window)
                     {
                         if (!IsWindow(_target.Window))
@@ -457,7 +462,7 @@ namespace Reel.Capture
                             }
                         }
 
-                        IMFMediaBuffer frame2 = _writer.NewFrame();
+                        IMFMediaBuffer frame2 = pending = _writer.NewFrame();
                         frame2.Lock(out nint p2, out _, out _);
                         fixed (byte* scr = src)
                         {
@@ -476,6 +481,7 @@ namespace Reel.Capture
                         // written.
                         last?.Dispose();
                         last = frame2;
+                        pending = null;
                     }
                     Interlocked.Increment(ref _frames);
                     frame++;
@@ -506,7 +512,8 @@ namespace Reel.Capture
                 // An error after a stop keeps the stop reason already given.
                 if (!_stop) Stop(StopReason.Error, "Recording stopped because of an error: " + e.Message);
             }
-            finally { last?.Dispose(); }
+            // A new frame that failed before it became last is released too.
+            finally { last?.Dispose(); pending?.Dispose(); }
         }
 
         // A gap of more than three seconds means the PC was suspended; that time is left out of the clock.
