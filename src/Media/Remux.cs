@@ -272,9 +272,9 @@ public static class Remux
             var seek = keep is { Count: > 0 };
             foreach (var (from, to) in ranges)
             {
-                // Each range after the first seeks afresh, so ranges may be given out of order or
+                // Each range seeks afresh, one at zero too, so ranges may be given out of order or
                 // overlapping and are still written one after another in the order listed.
-                if (seek && from > 0) reader.SetCurrentPosition((long)(from * 10_000_000));
+                if (seek) reader.SetCurrentPosition((long)(from * 10_000_000));
                 var ended = new HashSet<int>();
                 var cut = false;
                 var reached = from;
