@@ -257,7 +257,7 @@ public sealed class App : Application
         if (!HotkeysManaged) return;
         var keys = new (int Mods, int Key)[] { (Cfg.RegionMods, Cfg.RegionKey), (Cfg.WindowMods, Cfg.WindowKey), (Cfg.ScreenMods, Cfg.ScreenKey), (Cfg.PauseMods, Cfg.PauseKey) };
         for (var i = 0; i < 4; i++)
-            if (keys[i].Mods != 0 && keys[i].Key != 0)
+            if (keys[i].Key != 0)
                 HotkeyOk[i] = RegisterHotKey(hwnd, i + 1, keys[i].Mods | MOD_NOREPEAT, keys[i].Key);
     }
 

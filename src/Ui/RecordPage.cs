@@ -307,8 +307,8 @@ public sealed class RecordPage : PageBase
             var keys = new (int Mods, int Key)[] { (s.RegionMods, s.RegionKey), (s.WindowMods, s.WindowKey), (s.ScreenMods, s.ScreenKey) };
             for (int i = 0; i < 3; i++)
             {
-                // A shortcut counts as set only when both a modifier and a key are stored.
-                var set = keys[i].Mods != 0 && keys[i].Key != 0;
+                // A shortcut counts as set when a key is stored; a function key may stand alone.
+                var set = keys[i].Key != 0;
                 // When hotkeys are not managed by the app, registration results are not checked
                 // and the shortcut is shown as usable.
                 var ok = App.HotkeyOk[i] || !App.HotkeysManaged;

@@ -125,8 +125,8 @@ public sealed class SettingsPage : PageBase
             var keys = new (int mods, int key)[] { (s.RegionMods, s.RegionKey), (s.WindowMods, s.WindowKey), (s.ScreenMods, s.ScreenKey), (s.PauseMods, s.PauseKey) };
             for (var i = 0; i < 4; i++)
             {
-                // A shortcut counts as set only when both the modifiers and the key are non-zero.
-                var set = keys[i].mods != 0 && keys[i].key != 0;
+                // A shortcut counts as set when it has a key; a function key may stand alone.
+                var set = keys[i].key != 0;
                 _keyButtons[i].Content = _capturing == i ? "Press the shortcut…" : Keys.Combo(keys[i].mods, keys[i].key);
                 _keyNotes[i].Text = _capturing == i ? "Hold Ctrl, Alt, Shift or Win and press a key." :
                     set && App.HotkeysManaged ? (App.HotkeyOk[i] ? "Working." : "Already taken by Windows or another app. Choose a different one.") : "";
@@ -210,7 +210,7 @@ public sealed class SettingsPage : PageBase
         Save(s =>
         {
             // Reusing a shortcut just takes it off the action that had it.
-            if (mods != 0)
+            if (key != 0)
             {
                 if (index != 0 && s.RegionMods == mods && s.RegionKey == key) (s.RegionMods, s.RegionKey) = (0, 0);
                 if (index != 1 && s.WindowMods == mods && s.WindowKey == key) (s.WindowMods, s.WindowKey) = (0, 0);

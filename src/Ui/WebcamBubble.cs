@@ -57,10 +57,11 @@ namespace Reel.Ui
             MouseWheel += (_, e) =>
             {
                 var here = Px.Bounds(this);
-                // These fractions are measured without the margin, unlike those in Report and
-                // Arrange, so each wheel turn can move the bubble slightly.
-                double fx = Fraction(here.X - _area.X, _area.W - here.W);
-                double fy = Fraction(here.Y - _area.Y, _area.H - here.H);
+                // The fractions leave out the margin, as Report and Arrange do, so the bubble
+                // resizes in place.
+                int margin = Math.Max(12, Math.Min(_area.W, _area.H) / 40);
+                double fx = Fraction(here.X - _area.X - margin, _area.W - here.W - 2 * margin);
+                double fy = Fraction(here.Y - _area.Y - margin, _area.H - here.H - 2 * margin);
                 // Each wheel notch changes the size by 24 px, within the same limits as at
                 // construction.
                 _size = Math.Clamp(_size + (e.Delta > 0 ? 24 : -24), 96, Math.Max(96, Math.Min(_area.W, _area.H) * 2 / 3));
