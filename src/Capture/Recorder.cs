@@ -613,8 +613,9 @@ namespace Reel.Capture
                     if (_audioProduced + 480 > due) { nap.Sleep(5); continue; }
 
                     // Blocks are caught up in a burst after a slow pass, so the sound keeps pace
-                    // with the clock.
-                    while (_audioProduced + 480 <= due && !_stop && !_paused)
+                    // with the clock. The clock is read again each block, as a writer restart
+                    // starts it over.
+                    while (_audioProduced + 480 <= (long)(Seconds * 48000.0) && !_stop && !_paused)
                     {
                         float g = (float)Math.Clamp(_cfg.SystemVolume, 0, 2);
                         float h = (float)Math.Clamp(_cfg.MicVolume, 0, 2);
