@@ -782,8 +782,10 @@ public sealed class EditorWindow : Window
       // Progress is created on the UI thread, so reports from the worker are posted back to it and
       // may touch the meter.
       var progress = new Progress<double>(p => _progress.Set(p * 100));
-      var result = await Task.Run(() => Exporter.Run(info, plan, o, output,
-        p => ((IProgress<double>)progress).Report(p), cts.Token));
+      // A copy starts each range at a key frame, so a file whose key frames have not been read yet
+      // is read for them first.
+      var result = await Task.Run(() => Exporter.Run(Exporter.IsLossless(plan, o) && info.Keyframes.Count == 0 ? Probe.Read(info.File, true) : info,
+        plan, o, output, p => ((IProgress<double>)progress).Report(p), cts.Token));
 
       // It goes into the library, so it shows up in History and can be edited again.
       var done = result;
