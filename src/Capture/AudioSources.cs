@@ -322,11 +322,11 @@ public sealed class AudioSource : IDisposable
             // output frame.
             var factor = drift * (1 + correction);
             CorrectionPpm = correction * 1e6;
-            int want_ = Math.Min(frames, (int)Math.Floor(hi / factor));
+            int available = Math.Min(frames, (int)Math.Floor(hi / factor));
             // Short output leaves the rest silent from the Clear above and restarts buffering.
-            if (want_ < frames)
+            if (available < frames)
             {
-                if (want_ < 0) want_ = 0;
+                if (available < 0) available = 0;
                 Underruns++;
                 _buffering = true;
             }
@@ -334,7 +334,7 @@ public sealed class AudioSource : IDisposable
             {
                 double pos = _pos;
                 int i = 0;
-                while (i < want_)
+                while (i < available)
                 {
                     int k = (int)pos;
                     float t = (float)(pos - k);

@@ -86,7 +86,7 @@ namespace Reel.Capture
             double s = Seconds;
             _me.Refresh();
             TimeSpan cpu = _me.TotalProcessorTime - _cpuAtStart;
-            var st = new RecorderStats
+            return new RecorderStats
             {
                 Seconds = s,
                 Bytes = Interlocked.Read(ref _bytes),
@@ -108,7 +108,6 @@ namespace Reel.Capture
                 AudioUnderruns = (_system?.Underruns ?? 0) + (_mic?.Underruns ?? 0),
                 CpuPercentOfCore = _wall.Elapsed.TotalSeconds > 0.5 ? cpu.TotalSeconds / _wall.Elapsed.TotalSeconds * 100 : 0,
             };
-            return st;
         }
 
         public bool MicLive { get { AudioSource m = _mic; return m is { Running: true } && State == RecState.Recording; } }
@@ -390,10 +389,10 @@ namespace Reel.Capture
                                 {
                                     // For example, a 1000x500 window on an 800x600 frame gives fit
                                     // 0.8, so 800x400 is placed 100 rows down on black.
-                                    double fit2 = Math.Min((double)_cw / source.W, (double)_ch / source.H);
-                                    int w2 = Math.Max(2, (int)(source.W * fit2)), h2 = Math.Max(2, (int)(source.H * fit2));
+                                    double fit = Math.Min((double)_cw / source.W, (double)_ch / source.H);
+                                    int fitW = Math.Max(2, (int)(source.W * fit)), fitH = Math.Max(2, (int)(source.H * fit));
                                     Pixels.Fill(cap, _cw * 4, _cw, _ch, 0xFF000000);
-                                    Pixels.Scale(cropped, source.W, source.H, source.W * 4, cap + (long)((_ch - h2) / 2) * _cw * 4 + (_cw - w2) / 2 * 4, w2, h2, _cw * 4, ref dst);
+                                    Pixels.Scale(cropped, source.W, source.H, source.W * 4, cap + (long)((_ch - fitH) / 2) * _cw * 4 + (_cw - fitW) / 2 * 4, fitW, fitH, _cw * 4, ref dst);
                                 }
                             }
                         }
@@ -462,25 +461,25 @@ namespace Reel.Capture
                             }
                         }
 
-                        IMFMediaBuffer frame2 = pending = _writer.NewFrame();
-                        frame2.Lock(out nint p2, out _, out _);
+                        IMFMediaBuffer buffer = pending = _writer.NewFrame();
+                        buffer.Lock(out nint p, out _, out _);
                         fixed (byte* scr = src)
                         {
                             if (scaled is null)
-                                Pixels.BgraToNv12(scr, _cw * 4, _w, _h, (byte*)p2, _w);
+                                Pixels.BgraToNv12(scr, _cw * 4, _w, _h, (byte*)p, _w);
                             else fixed (byte* sub = scaled)
                             {
                                 Pixels.Scale(scr, _cw, _ch, _cw * 4, sub, _w, _h, _w * 4, ref dst);
-                                Pixels.BgraToNv12(sub, _w * 4, _w, _h, (byte*)p2, _w);
+                                Pixels.BgraToNv12(sub, _w * 4, _w, _h, (byte*)p, _w);
                             }
                         }
-                        frame2.Unlock();
+                        buffer.Unlock();
 
-                        Write(frame2, frame * 10000000L / _fps, duration);
+                        Write(buffer, frame * 10000000L / _fps, duration);
                         // The loop owns last and releases the old buffer only after the new one is
                         // written.
                         last?.Dispose();
-                        last = frame2;
+                        last = buffer;
                         pending = null;
                     }
                     Interlocked.Increment(ref _frames);

@@ -25,9 +25,7 @@ public static partial class Exporter
         int w = 0, h = 0;
         for (int guard = 0; ; guard++)
         {
-            var (_w, _h) = OutputSize(src, plan, o, shrink);
-            w = _w;
-            h = _h;
+            (w, h) = OutputSize(src, plan, o, shrink);
             int scale = guard;
             long n;
             using (var file = new FileStream(tmp, FileMode.Create, FileAccess.Write, FileShare.None, 1 << 16))

@@ -25,9 +25,8 @@ public static partial class Exporter
         // Any one of these, a GIF, a crop, a speed other than 1, a height cap, a frame rate, a
         // size target or Exact, forces a re-encode. All of them must be at their defaults for a
         // copy.
-        var lossless = !o.Gif && plan.Crop == null && plan.Speed == 1 &&
-                       o.MaxHeight == 0 && o.Fps == 0 && o.TargetMb <= 0 && !o.Exact;
-        return lossless;
+        return !o.Gif && plan.Crop == null && plan.Speed == 1 &&
+               o.MaxHeight == 0 && o.Fps == 0 && o.TargetMb <= 0 && !o.Exact;
     }
 
     /// <summary>

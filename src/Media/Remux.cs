@@ -74,8 +74,8 @@ public static class Remux
                     if (isVideo)
                     {
                         video = i;
-                        var fr = Unpack(type.GetUInt64(MediaTypeAttributeKeys.FrameRate));
-                        if (fr.Item1 > 0 && fr.Item2 > 0) frame = 10_000_000L * fr.Item2 / fr.Item1;
+                        var (n, d) = Unpack(type.GetUInt64(MediaTypeAttributeKeys.FrameRate));
+                        if (n > 0 && d > 0) frame = 10_000_000L * d / n;
                     }
                 }
             }
@@ -110,9 +110,9 @@ public static class Remux
                             if (!isVideo || begun || cut)
                             {
                                 var time = copied[index]++;
-                                using var data2 = Buffer((void*)data, length);
+                                using var copy = Buffer((void*)data, length);
                                 using var clone = MFCreateSample();
-                                clone.AddBuffer(data2);
+                                clone.AddBuffer(copy);
                                 // Timestamps are rebuilt from counts: sample n of the video sits
                                 // at n * frame, so at 30 frames a second frame 3 lands at 3 *
                                 // 333333 = 999999 ticks; audio steps by a fixed 213333 ticks per
@@ -191,11 +191,11 @@ public static class Remux
 
     private static unsafe IMFSample Clone(IMFSample source, long time, long duration)
     {
-        using var source2 = source.ConvertToContiguousBuffer();
-        source2.Lock(out var data, out _, out var length);
+        using var buffer = source.ConvertToContiguousBuffer();
+        buffer.Lock(out var data, out _, out var length);
         IMFMediaBuffer copy;
         try { copy = Buffer((void*)data, length); }
-        finally { source2.Unlock(); }
+        finally { buffer.Unlock(); }
 
         using (copy)
         {
@@ -265,9 +265,8 @@ public static class Remux
             // or more means an open end was included, and progress is then only given at the
             // finish.
             var total = ranges.Sum(p => Math.Min(p.end, Unseekable) - p.start);
-            var done2 = 0.0;
-            var written1 = 0.0;
-            var kept = 0.0;
+            var progressed = 0.0;
+            var written = 0.0;
             var cuts = 0;
             var seek = keep is { Count: > 0 };
             foreach (var (from, to) in ranges)
@@ -288,9 +287,9 @@ public static class Remux
 
                         // End-of-stream can come together with the last sample rather than on its own,
                         // so the stream is marked as ended before anything below can skip past it.
-                        var ended0 = flags.HasFlag(SourceReaderFlag.Endofstream);
-                        if (s is null || !streams.TryGetValue(index, out var to2) || ended.Contains(index)) { if (ended0) ended.Add(index); continue; }
-                        if (ended0) ended.Add(index);
+                        var atEnd = flags.HasFlag(SourceReaderFlag.Endofstream);
+                        if (s is null || !streams.TryGetValue(index, out var stream) || ended.Contains(index)) { if (atEnd) ended.Add(index); continue; }
+                        if (atEnd) ended.Add(index);
 
                         var t0 = time / 10_000_000.0;
                         // A stream that passes the range's end is marked ended for this range
@@ -321,24 +320,21 @@ public static class Remux
                         // Each range is rebased to start at zero and shifted by the seconds
                         // already written; for ranges 10–20 and 40–45, a sample at 42 s is written
                         // at 42 - 40 + 10 = 12 s.
-                        using var sample = Clone(s, (long)((t0 - from + written1) * 10_000_000), duration);
-                        writer.WriteSample(to2, sample);
+                        using var sample = Clone(s, (long)((t0 - from + written) * 10_000_000), duration);
+                        writer.WriteSample(stream, sample);
                         // Tracks the furthest point any written sample reached, so the next range
                         // is appended where this one actually stopped.
                         reached = Math.Max(reached, t0 + duration / 10_000_000.0);
 
                         if (index == video && total > 0 && total < 100_000_000)
-                            progress?.Invoke(Math.Min(1, (done2 + t0 - from) / total));
+                            progress?.Invoke(Math.Min(1, (progressed + t0 - from) / total));
                     }
                     finally { s?.Dispose(); }
                 }
                 // Clamped to the range's end, and to zero when nothing in the range was written.
                 var len = Math.Min(reached, to) - from;
-                written1 += Math.Max(0, len);
-                done2 += Math.Min(to, Unseekable) - from;
-                // The length counts how far the samples within the range actually reached rather than
-                // the range asked for, so an open end adds only what is there.
-                kept = written1;
+                written += Math.Max(0, len);
+                progressed += Math.Min(to, Unseekable) - from;
             }
 
             writer.Finalize();
@@ -346,7 +342,9 @@ public static class Remux
             writer.Dispose();
             File.Move(tmp, output, true);
             progress?.Invoke(1);
-            return new Result(kept, new FileInfo(output).Length, cuts);
+            // The length counts how far the samples within the range actually reached rather than
+            // the range asked for, so an open end adds only what is there.
+            return new Result(written, new FileInfo(output).Length, cuts);
         }
         finally
         {

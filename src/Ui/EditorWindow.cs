@@ -788,17 +788,16 @@ public sealed class EditorWindow : Window
         plan, o, output, p => ((IProgress<double>)progress).Report(p), cts.Token));
 
       // It goes into the library, so it shows up in History and can be edited again.
-      var done = result;
       string title = (_rec.Title != "" ? _rec.Title : Path.GetFileNameWithoutExtension(_rec.File)) + (o.Gif ? " (GIF)" : " (edit)");
-      await Task.Run(() => Library.Add(App.Data, done.File, _rec.Source, _rec.Mode, title, _rec.Tags));
+      await Task.Run(() => Library.Add(App.Data, result.File, _rec.Source, _rec.Mode, title, _rec.Tags));
       App.RaiseLibraryChanged();
 
-      _latest = done.File;
+      _latest = result.File;
       ShowLatest();
 
       _result.Foreground = Kit.Good;
-      _result.Text = $"Saved {Path.GetFileName(done.File)}: {Fmt.Size(done.Bytes)}, {Fmt.Precise(done.Seconds)}, in {(DateTime.Now - started).TotalSeconds:0.0} s. {done.Note}".TrimEnd();
-      Log.Write($"Export: {Path.GetFileName(done.File)} {done.Bytes:N0} bytes, {(done.Reencoded ? "re-encoded" : "copied")}. {done.Note}");
+      _result.Text = $"Saved {Path.GetFileName(result.File)}: {Fmt.Size(result.Bytes)}, {Fmt.Precise(result.Seconds)}, in {(DateTime.Now - started).TotalSeconds:0.0} s. {result.Note}".TrimEnd();
+      Log.Write($"Export: {Path.GetFileName(result.File)} {result.Bytes:N0} bytes, {(result.Reencoded ? "re-encoded" : "copied")}. {result.Note}");
     }
     catch (OperationCanceledException)
     {
@@ -1178,9 +1177,9 @@ public sealed class EditorWindow : Window
 
       dc.DrawRectangle(System.Windows.Media.Brushes.Transparent, new Pen(Kit.Accent, 2), r);
 
-      foreach (var o in new[] { (0.0, 0.0), (.5, 0), (1.0, 0), (0, .5), (1, .5), (0, 1), (.5, 1), (1, 1) })
+      foreach (var (hx, hy) in new[] { (0.0, 0.0), (.5, 0), (1.0, 0), (0, .5), (1, .5), (0, 1), (.5, 1), (1, 1) })
         dc.DrawRectangle(System.Windows.Media.Brushes.White, new Pen(Kit.Accent, 1.5),
-          new Rect(r.X + r.Width * o.Item1 - 4.5, r.Y + r.Height * o.Item2 - 4.5, 9, 9));
+          new Rect(r.X + r.Width * hx - 4.5, r.Y + r.Height * hy - 4.5, 9, 9));
     }
   }
 }

@@ -216,11 +216,7 @@ public sealed class RecordPage : PageBase
         _meterTimer.Tick += (_, _) => Meters();
     }
 
-    static TextBox Number()
-    {
-        var box = new TextBox { Width = 64, MaxLength = 6 };
-        return box;
-    }
+    static TextBox Number() => new() { Width = 64, MaxLength = 6 };
 
     static Grid Labelled(string label, UIElement control)
     {
@@ -239,11 +235,11 @@ public sealed class RecordPage : PageBase
     {
         // Anything empty, unparsable, zero or negative becomes 0, which means no limit and shows
         // as an empty box; values are capped at 100000. Typing "abc" clears the box and saves 0.
-        void W() { int n = int.TryParse(box.Text.Trim(), out var v) && v > 0 ? Math.Min(v, 100000) : 0; box.Text = n == 0 ? "" : n.ToString(); save(n); }
+        void Apply() { int n = int.TryParse(box.Text.Trim(), out var v) && v > 0 ? Math.Min(v, 100000) : 0; box.Text = n == 0 ? "" : n.ToString(); save(n); }
         // Commits both on leaving the box and on Enter, so a value is kept even if the user never
         // tabs away.
-        box.LostFocus += (_, _) => W();
-        box.KeyDown += (_, e) => { if (e.Key == Key.Return) W(); };
+        box.LostFocus += (_, _) => Apply();
+        box.KeyDown += (_, e) => { if (e.Key == Key.Return) Apply(); };
     }
 
     /// <summary>
@@ -381,10 +377,10 @@ public sealed class RecordPage : PageBase
             int tracks = (s.SystemSound ? 1 : 0) + (s.Mic && _mics.Count > 0 ? 1 : 0);
             tracks = tracks == 2 && s.SeparateTracks ? 3 : Math.Min(tracks, 1);
             double mb = Plan.MbPerMinute(outW, outH, s.Fps, s.Quality, tracks);
-            var encs = Mf.H264Encoders();
+            var encoders = Mf.H264Encoders();
             _estimate.Text = $"Recording this whole screen ({screen.Bounds.W} × {screen.Bounds.H}" + (outW != screen.Bounds.W ? $", saved as {outW} × {outH}" : "") + $") takes about {mb:0} MB a minute at most; "
                 + "a screen where little moves takes far less, and a smaller area takes less in proportion. "
-                + (encs.Item1 > 0 ? "This PC's graphics card will do the encoding." : "This PC has no graphics-card encoder, so Windows' own encoder is used.");
+                + (encoders.Hardware > 0 ? "This PC's graphics card will do the encoding." : "This PC has no graphics-card encoder, so Windows' own encoder is used.");
         }
         finally { _loading = false; }
     }
