@@ -31,7 +31,7 @@ public static class Pixels
     /// Up to half the cores are used, clamped between 1 and 4, so scaling leaves CPU time for
     /// capture and encoding.
     /// </summary>
-    private static readonly ParallelOptions Two = new() { MaxDegreeOfParallelism = Math.Clamp(Environment.ProcessorCount / 2, 1, 4) };
+    private static readonly ParallelOptions Few = new() { MaxDegreeOfParallelism = Math.Clamp(Environment.ProcessorCount / 2, 1, 4) };
 
     /// <summary>BGRA to limited-range NV12.</summary>
     public static unsafe void BgraToNv12(byte* src, int srcStride, int w, int h, byte* dst, int dstStride)
@@ -154,7 +154,7 @@ public static class Pixels
         {
             // Per channel (a + b + c + d + 2) / 4 inside one 32-bit word: the top six bits of each byte
             // are quartered apart, and the low two bits are summed together with the rounding.
-            Parallel.For(0, dh, Two, y =>
+            Parallel.For(0, dh, Few, y =>
             {
                 // Each destination row reads two source rows, so rows are independent and run in
                 // parallel.
@@ -176,7 +176,7 @@ public static class Pixels
         }
         var n = k * k;
         var half = n / 2;
-        Parallel.For(0, dh, Two, y =>
+        Parallel.For(0, dh, Few, y =>
         {
             var row = dst + (long)y * dstStride;
             for (var x = 0; x < dw; x++)
@@ -205,7 +205,7 @@ public static class Pixels
     {
         // 16.16 positions, the centre of the first destination pixel over the centre of its source.
         long stepX = ((long)sw << 16) / dw, stepY = ((long)sh << 16) / dh;
-        Parallel.For(0, dh, Two, y =>
+        Parallel.For(0, dh, Few, y =>
         {
             var fy = Math.Max(0L, y * stepY + stepY / 2 - 32768);
             int sy = (int)(fy >> 16), sy2 = Math.Min(sy + 1, sh - 1);

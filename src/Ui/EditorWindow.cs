@@ -96,7 +96,7 @@ public sealed class EditorWindow : Window
     _time = Kit.T("0:00.0", 13);
     _keeps = Kit.T("", 12.5, Kit.Dim, wrap: true);
     _cropText = Kit.T("", 12, Kit.Dim);
-    _predict = Kit.T("", 13, null, sb: true, wrap: true);
+    _predict = Kit.T("", 13, null, semibold: true, wrap: true);
     _how = Kit.T("", 12, Kit.Faint, wrap: true);
     _result = Kit.T("", 12.5, Kit.Good, wrap: true);
     _cutHint = Kit.T("", 12, Kit.Accent, wrap: true);
@@ -159,7 +159,7 @@ public sealed class EditorWindow : Window
       _player.SpeedRatio = _speed;
       Changed();
     });
-    var speedLabel = Kit.Line_(10, Kit.T("Speed", 12.5, Kit.Dim), _speedPills);
+    var speedLabel = Kit.Inline(10, Kit.T("Speed", 12.5, Kit.Dim), _speedPills);
     DockPanel.SetDock(speedLabel, Dock.Right);
     speed.Children.Add(speedLabel);
 
@@ -301,7 +301,7 @@ public sealed class EditorWindow : Window
         Row("Picture size", Wrap(_sizePills)),
         Row("Frames a second", Wrap(_fpsPills)),
         Row("Quality", Wrap(_qualityPills)),
-        Kit.Line_(8, Kit.T("Fit under", 13), _fit, Kit.T("MB", 13)),
+        Kit.Inline(8, Kit.T("Fit under", 13), _fit, Kit.T("MB", 13)),
         Kit.T("For chat and e-mail limits. Reel shrinks the picture as far as it must to get there.",
             12, Kit.Faint, wrap: true),
         new Border { Height = 4 },
@@ -834,7 +834,7 @@ public sealed class EditorWindow : Window
     bool original = _latest == _rec.File;
 
     _dragChip.Child = Kit.Stack(2,
-      Kit.T(Path.GetFileName(_latest), 13, null, sb: true),
+      Kit.T(Path.GetFileName(_latest), 13, null, semibold: true),
       Kit.T((original ? "The recording as it was made" : "Your latest export") + "  ·  " + Fmt.Size(bytes) + "  ·  drag this into another app", 11.5, Kit.Dim, wrap: true));
   }
 

@@ -41,7 +41,7 @@ public sealed class LibraryPage : PageBase
         DockPanel.SetDock(folder, Dock.Right);
         head.Children.Add(folder);
         _total.VerticalAlignment = VerticalAlignment.Center;
-        head.Children.Add(Kit.Line_(14, Kit.T("Search", 13, Kit.Dim, false, false), _search, _total));
+        head.Children.Add(Kit.Inline(14, Kit.T("Search", 13, Kit.Dim, false, false), _search, _total));
 
         _warn.Visibility = Visibility.Collapsed;
         Content = Kit.Stack(12, head, _warn, _tags, _list);
@@ -189,7 +189,7 @@ public sealed class LibraryPage : PageBase
             Kit.T(sub, 12.5, Kit.Dim, false, false),
             from,
             r.Missing ? Kit.T("The file is no longer where Reel saved it.", 12, Kit.Watch, false, false)
-                      : Kit.Line_(8, Kit.T("Tags", 12, Kit.Dim, false, false), tags));
+                      : Kit.Inline(8, Kit.T("Tags", 12, Kit.Dim, false, false), tags));
         text.Margin = new Thickness(16, 0, 12, 0);
         text.VerticalAlignment = VerticalAlignment.Center;
 

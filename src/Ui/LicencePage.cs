@@ -224,8 +224,8 @@ public sealed class LicencePage : PageBase
 
     Task Deactivate() => Busy(async () =>
     {
-        var ok = System.Windows.Window.GetWindow(this);
-        if (MessageBox.Show(ok, "Deactivate this PC so the licence can be used on another one?", "Reel", MessageBoxButton.OKCancel) != MessageBoxResult.OK) return;
+        var owner = Window.GetWindow(this);
+        if (MessageBox.Show(owner, "Deactivate this PC so the licence can be used on another one?", "Reel", MessageBoxButton.OKCancel) != MessageBoxResult.OK) return;
         var done = await Licensing.Client.DeactivateAsync();
         // Status is reloaded from local state after the call, whether or not the server was
         // reached, so the page reflects what is actually stored.

@@ -119,9 +119,9 @@ public sealed class RecordPage : PageBase
         void Row(int row, UIElement left, SlideBar volume, Meter meter)
         {
             soundGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-            var volumeLine = Kit.Line_(8, Kit.T("Volume", 12, Kit.Dim), volume);
+            var volumeLine = Kit.Inline(8, Kit.T("Volume", 12, Kit.Dim), volume);
             volumeLine.Margin = new Thickness(16, 6, 16, 6);
-            var levelLine = Kit.Line_(8, Kit.T("Level", 12, Kit.Dim), meter);
+            var levelLine = Kit.Inline(8, Kit.T("Level", 12, Kit.Dim), meter);
             levelLine.Margin = new Thickness(0, 6, 0, 6);
             foreach (var (element, column) in new (UIElement, int)[] { (left, 0), (volumeLine, 1), (levelLine, 2) })
             {
@@ -133,7 +133,7 @@ public sealed class RecordPage : PageBase
         }
 
         Row(0, _system, _systemVolume, _systemMeter);
-        Row(1, Kit.Line_(12, _mic, _micPicker), _micVolume, _micMeter);
+        Row(1, Kit.Inline(12, _mic, _micPicker), _micVolume, _micMeter);
 
         var soundCard = Kit.Titled("Sound", Kit.Stack(10,
             soundGrid,
@@ -148,7 +148,7 @@ public sealed class RecordPage : PageBase
         _cameraShape = Kit.Pills(new[] { ("Round", 1), ("Rectangle", 0) }, 1, v => Save(s => s.WebcamRound = v == 1));
 
         var cameraCard = Kit.Titled("Camera", Kit.Stack(10,
-            Kit.Line_(12, _camera, _cameraPicker),
+            Kit.Inline(12, _camera, _cameraPicker),
             _cameraShape,
             _cameraNote));
 
@@ -193,7 +193,7 @@ public sealed class RecordPage : PageBase
             _estimate,
             _countdown,
             _openEditor,
-            Kit.Line_(8, Kit.T("Stop by itself after", 13), _stopMinutes, Kit.T("minutes, or at", 13), _stopMb, Kit.T("MB.   Leave empty for no limit.", 13, Kit.Dim))));
+            Kit.Inline(8, Kit.T("Stop by itself after", 13), _stopMinutes, Kit.T("minutes, or at", 13), _stopMb, Kit.T("MB.   Leave empty for no limit.", 13, Kit.Dim))));
 
         _recent = new WrapPanel();
         _recentCard = Kit.Titled("Latest recordings", _recent);

@@ -80,10 +80,10 @@ public sealed class SettingsPage : PageBase
             Kit.T("Saved in", 12, Kit.Dim),
             _folder,
             folderButtons,
-            Kit.Line_(10, Kit.T("File name"), _pattern),
+            Kit.Inline(10, Kit.T("File name"), _pattern),
             Kit.T("{date} and {time} are when the recording started; {source} is the app, window or screen it was taken from. A number is added rather than ever replacing a file.", 12, Kit.Faint, wrap: true),
             _patternExample,
-            Kit.Line_(8, Kit.T("Warn me when my recordings use more than"), _warn, Kit.T("GB.   Leave empty for no warning.", 13, Kit.Dim)),
+            Kit.Inline(8, Kit.T("Warn me when my recordings use more than"), _warn, Kit.T("GB.   Leave empty for no warning.", 13, Kit.Dim)),
             Kit.T("Recordings stay on this PC. Reel has no upload or sharing service and sends nothing anywhere; its only use of the internet is to check its licence and look for updates.", 12, Kit.Faint, wrap: true));
 
         _pattern.LostFocus += (_, _) => CommitPattern();
@@ -144,11 +144,11 @@ public sealed class SettingsPage : PageBase
             Example();
 
             var (hw, sw) = Mf.H264Encoders();
-            var (roots, bytes) = App.Data.Totals();
+            var (count, bytes) = App.Data.Totals();
             _about.Text = $"Reel {Licensing.Version}\n" +
                           $"Screen capture: DXGI Desktop Duplication (no border is drawn around what is recorded){(Native.CanExcludeFromCapture ? "" : "; this version of Windows cannot hide the control bar from recordings, so it is kept outside the recorded area")}.\n" +
                           $"H.264 encoders on this PC: {hw} on the graphics card, {sw} in software.\n" +
-                          $"Library: {roots:N0} recordings, {Fmt.Size(bytes)}. Index file: {Paths.DbFile}";
+                          $"Library: {count:N0} recordings, {Fmt.Size(bytes)}. Index file: {Paths.DbFile}";
         }
         finally { _loading = false; }
     }

@@ -164,7 +164,7 @@ public static class TargetPicker
       {
         Background = new SolidColorBrush(Color.FromArgb(242, 25, 29, 40)), CornerRadius = new CornerRadius(10),
         Padding = new Thickness(14, 9, 4, 9),
-        Child = Kit.Line_(10, new object[] { _size, size, record, cancel }),
+        Child = Kit.Inline(10, new object[] { _size, size, record, cancel }),
         Visibility = Visibility.Collapsed,
         Cursor = Cursors.Arrow
       };
