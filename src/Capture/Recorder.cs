@@ -37,7 +37,7 @@ namespace Reel.Capture
 
         // The first samples of a new track are skipped to make up for the delay with which
         // sound arrives; always a whole number of 480-sample blocks.
-        private int AudioLatencyFrames => (int)((0.060 - 0.5 / Math.Max(15, _fps)) * 48000.0) / 480 * 480;
+        private int AudioLatencyFrames => (int)((0.060 - 0.5 / Math.Max(15, _fps)) * Mf.AudioRate) / 480 * 480;
 
         private readonly Db _db;
         private readonly Settings _cfg;
@@ -143,7 +143,7 @@ namespace Reel.Capture
 
                 _final = Paths.NewFile(_cfg, Paths.Clean(_target.Source), ".mp4", DateTime.Now);
                 // For example, "a.mp4" is written as "a.recording.mp4" until Finish completes it.
-                _part = Path.ChangeExtension(_final, null) + ".recording.mp4";
+                _part = Path.ChangeExtension(_final, null) + Paths.PartSuffix;
                 // The journal entry is made before the file exists. A failed start removes it
                 // again in Cleanup.
                 _db.JournalStart(_part, _final, _target.Source, (int)_target.Mode);
@@ -606,7 +606,7 @@ namespace Reel.Capture
                     Stalled();
 
                     // Every block of 480 samples that the clock makes due is produced before resting.
-                    long due = (long)(Seconds * 48000.0);
+                    long due = (long)(Seconds * Mf.AudioRate);
                     // For example, Seconds 1.0 gives 48000 samples due, which is 100 blocks. A
                     // partly due block waits.
                     if (_audioProduced + 480 > due) { nap.Sleep(5); continue; }
@@ -614,7 +614,7 @@ namespace Reel.Capture
                     // Blocks are caught up in a burst after a slow pass, so the sound keeps pace
                     // with the clock. The clock is read again each block, as a writer restart
                     // starts it over.
-                    while (_audioProduced + 480 <= (long)(Seconds * 48000.0) && !_stop && !_paused)
+                    while (_audioProduced + 480 <= (long)(Seconds * Mf.AudioRate) && !_stop && !_paused)
                     {
                         float g = (float)Math.Clamp(_cfg.SystemVolume, 0, 2);
                         float h = (float)Math.Clamp(_cfg.MicVolume, 0, 2);
@@ -632,7 +632,7 @@ namespace Reel.Capture
                             if (_audioSkip > 0) { _audioSkip -= 480; continue; }
                             // For example, 48000 written samples give 10,000,000 units, which is 1
                             // s.
-                            long time = _audioWritten * 10000000L / 48000;
+                            long time = _audioWritten * 10000000L / Mf.AudioRate;
                             // Buffers are stereo and interleaved, so 480 samples hold 960 values.
                             // Track 0 is always the mix.
                             for (int j = 0; j < 480 * 2; j++) mix[j] = ToPcm(sys[j] * g + mic[j] * h);

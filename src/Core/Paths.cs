@@ -51,7 +51,7 @@ public static class Paths
     {
         var folder = Library(s);
         Directory.CreateDirectory(folder);
-        var pattern = string.IsNullOrWhiteSpace(s.Pattern) ? "Reel {date} {time}" : s.Pattern;
+        var pattern = string.IsNullOrWhiteSpace(s.Pattern) ? Settings.DefaultPattern : s.Pattern;
         var name = pattern
             .Replace("{date}", now.ToString("yyyy-MM-dd"))
             .Replace("{time}", now.ToString("HH.mm.ss"))

@@ -36,7 +36,7 @@ public static partial class Exporter
             Written = written;
             // The chunk's sound begins where its pictures do, which is a number of written
             // seconds and not the source's: everything up to it is silence.
-            var at = (long)Math.Round(offset * 48000);
+            var at = (long)Math.Round(offset * Mf.AudioRate);
             // Written is cumulative across chunks. Silence fills any gap between it and this
             // chunk's start in output time, and 48 kHz is assumed throughout.
             if (at > Written)
@@ -45,7 +45,7 @@ public static partial class Exporter
                 var zeros = new short[(at - Written) * 2];
                 unsafe
                 {
-                    fixed (short* p = zeros) writer.WriteAudio(0, p, (int)(at - Written), Written * 10_000_000L / 48000);
+                    fixed (short* p = zeros) writer.WriteAudio(0, p, (int)(at - Written), Written * 10_000_000L / Mf.AudioRate);
                 }
                 Written = at;
             }
@@ -54,7 +54,7 @@ public static partial class Exporter
 
         public unsafe void Run(double until)
         {
-            while (!_done && Written < until * 48000)
+            while (!_done && Written < until * Mf.AudioRate)
             {
                 _cancel.ThrowIfCancellationRequested();
                 var pcm = _audio.Next(out var pts);
@@ -64,14 +64,14 @@ public static partial class Exporter
                     return;
                 }
                 var frames = pcm.Length / 2;
-                var seconds = pts + frames / 48000.0;
+                var seconds = pts + (double)frames / Mf.AudioRate;
                 if (seconds <= _start) continue;     // before this run's window
                 if (pts >= _end) { _done = true; return; }
 
-                int from = pts < _start ? (int)Math.Round((_start - pts) * 48000) : 0;
+                int from = pts < _start ? (int)Math.Round((_start - pts) * Mf.AudioRate) : 0;
                 // The block is trimmed at both ends to the window, in frames. A block that
                 // straddles _start or _end keeps only the part inside.
-                int to = seconds > _end ? frames - (int)Math.Round((seconds - _end) * 48000) : frames;
+                int to = seconds > _end ? frames - (int)Math.Round((seconds - _end) * Mf.AudioRate) : frames;
                 if (to <= from) continue;
 
                 _block.Clear();
@@ -82,7 +82,7 @@ public static partial class Exporter
                 if (count == 0) continue;
                 fixed (short* p = CollectionsMarshal.AsSpan(_block))
                 {
-                    _writer.WriteAudio(0, p, count, Written * 10_000_000L / 48000);
+                    _writer.WriteAudio(0, p, count, Written * 10_000_000L / Mf.AudioRate);
                 }
                 Written += count;
             }

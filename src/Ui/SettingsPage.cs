@@ -156,7 +156,7 @@ public sealed class SettingsPage : PageBase
     private void Example()
     {
         // An empty pattern previews the same default that CommitPattern saves.
-        var pattern = _pattern.Text.Trim() == "" ? "Reel {date} {time}" : _pattern.Text.Trim();
+        var pattern = _pattern.Text.Trim() == "" ? Settings.DefaultPattern : _pattern.Text.Trim();
         var now = DateTime.Now;
         // {time} uses dots because a colon cannot appear in a Windows file name, so 14:05:09
         // becomes 14.05.09. {n} is dropped and "Notepad" stands for {source}.
@@ -195,10 +195,10 @@ public sealed class SettingsPage : PageBase
         var m = System.Windows.Input.Keyboard.Modifiers;
         // The bits are the RegisterHotKey modifier flags: Alt 1, Ctrl 2, Shift 4, Win 8. For
         // example, Ctrl+Shift is 6.
-        var mods = (m.HasFlag(ModifierKeys.Control) ? 2 : 0) | (m.HasFlag(ModifierKeys.Alt) ? 1 : 0) | (m.HasFlag(ModifierKeys.Shift) ? 4 : 0) | (m.HasFlag(ModifierKeys.Windows) ? 8 : 0);
+        var mods = (m.HasFlag(ModifierKeys.Control) ? Settings.ModCtrl : 0) | (m.HasFlag(ModifierKeys.Alt) ? Settings.ModAlt : 0) | (m.HasFlag(ModifierKeys.Shift) ? Settings.ModShift : 0) | (m.HasFlag(ModifierKeys.Windows) ? Settings.ModWin : 0);
         // The rejected key leaves capture open, so the user can try again straight away.
         if (mods == 0 && !Keys.IsFunction(vk)) { _keyNotes[index].Text = "Add Ctrl, Alt, Shift or Win: a key on its own would stop working in every other app."; _keyNotes[index].Foreground = Kit.Watch; return; }
-        if (mods == 4 && !Keys.IsFunction(vk)) { _keyNotes[index].Text = "Shift with a letter is how capitals are typed. Add Ctrl, Alt or Win."; _keyNotes[index].Foreground = Kit.Watch; return; }
+        if (mods == Settings.ModShift && !Keys.IsFunction(vk)) { _keyNotes[index].Text = "Shift with a letter is how capitals are typed. Add Ctrl, Alt or Win."; _keyNotes[index].Foreground = Kit.Watch; return; }
         // Capture ends before saving, so the reload that follows shows the new combination and not
         // the prompt.
         _capturing = -1;
@@ -250,7 +250,7 @@ public sealed class SettingsPage : PageBase
         Save(s => s.Folder = folder);
     }
 
-    private void CommitPattern() { var p = _pattern.Text.Trim(); Save(s => s.Pattern = p == "" ? "Reel {date} {time}" : p); }
+    private void CommitPattern() { var p = _pattern.Text.Trim(); Save(s => s.Pattern = p == "" ? Settings.DefaultPattern : p); }
     /// <summary>
     /// Text that is not a number, or is zero or negative, is saved as 0, meaning no warning. For
     /// example, "250" saves 250 and "abc" saves 0; values are capped at 99999.
