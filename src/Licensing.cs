@@ -1,5 +1,4 @@
 using Mint.Client;
-using Reel.Capture;
 using Reel.Core;
 namespace Reel;
 

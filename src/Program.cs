@@ -1,13 +1,8 @@
 using System.IO.Pipes;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
-using System.Windows;
-using System.Windows.Controls;
 using Microsoft.Win32.SafeHandles;
-using Mint.Client;
-using Reel.Capture;
 using Reel.Core;
-using Reel.Ui;
 namespace Reel;
 
 public static class Program

@@ -1,9 +1,6 @@
-using System.Data.Common;
 using System.IO;
 using System.Text.Json;
-using System.Text.Json.Serialization;
 using Microsoft.Data.Sqlite;
-using Reel.Media;
 
 namespace Reel.Core;
 

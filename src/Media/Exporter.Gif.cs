@@ -1,5 +1,3 @@
-using System.Buffers.Binary;
-using System.Runtime.InteropServices;
 using System.Threading;
 using Reel.Capture;
 using Reel.Core;

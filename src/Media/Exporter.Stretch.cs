@@ -1,6 +1,3 @@
-using Reel.Capture;
-using Reel.Core;
-
 namespace Reel.Media;
 
 public static partial class Exporter

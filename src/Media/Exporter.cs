@@ -1,5 +1,4 @@
 using System.IO;
-using System.Runtime.InteropServices;
 using System.Threading;
 using Reel.Capture;
 using Reel.Core;

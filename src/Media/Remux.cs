@@ -1,8 +1,5 @@
-using System.Runtime.InteropServices;
-using SharpGen.Runtime;
 using Vortice.MediaFoundation;
 using static Vortice.MediaFoundation.MediaFactory;
-using static Vortice.MediaFoundation.MediaTypeAttributeKeys;
 using static Vortice.MediaFoundation.SampleAttributeKeys;
 using static Reel.Capture.Mf;
 

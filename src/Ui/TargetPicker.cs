@@ -1,9 +1,7 @@
 using System.Globalization;
-using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using System.Windows.Shapes;
 using Reel.Capture;
 using Reel.Core;
 using Application = System.Windows.Application;
@@ -15,7 +13,6 @@ using DrawingContext = System.Windows.Media.DrawingContext;
 using FlowDirection = System.Windows.FlowDirection;
 using FontFamily = System.Windows.Media.FontFamily;
 using Screen = Reel.Core.Native.Screen;
-using Shape = System.Windows.Shapes.Shape;
 using Size = System.Windows.Size;
 using TopWindow = Reel.Core.Native.TopWindow;
 
