@@ -154,7 +154,7 @@ public sealed class MainWindow : Window
     /// <summary>
     /// Keys offered outside the window follow the same gate as navigation.
     /// </summary>
-    public IEnumerable<string> PageKeys => Licensing.Full ? (IEnumerable<string>)_pages.Keys : new[] { "Licence" };
+    public IEnumerable<string> PageKeys => Licensing.Full ? _pages.Keys : new[] { "Licence" };
 
     public void Go(string key)
     {
@@ -179,7 +179,7 @@ public sealed class MainWindow : Window
         _current = _pages[key];
         _title.Text = TitleFor(_current);
         // Only the current page is in the tree, so hidden ones take no part in layout.
-        var host = new Border { Child = null, Padding = new Thickness(0, 0, 12, 26) };
+        var host = new Border { Padding = new Thickness(0, 0, 12, 26) };
         // A page may still sit in the previous host Border; WPF allows an element only one parent,
         // so it is detached first.
         if (_current.Parent is Border was) was.Child = null;

@@ -1,7 +1,6 @@
 using System.IO;
 using System.Windows.Media.Imaging;
 using Reel.Media;
-using WIF = System.Windows.Media.Imaging;
 
 namespace Reel.Core;
 
@@ -89,7 +88,7 @@ public static class Library
             r.Height = first.PixelHeight;
             long cs = 0;
             foreach (var f in gif.Frames)
-                if (f.Metadata is WIF.BitmapMetadata m && m.GetQuery("/grctlext/Delay") is ushort ms) cs += ms;
+                if (f.Metadata is BitmapMetadata m && m.GetQuery("/grctlext/Delay") is ushort ms) cs += ms;
             r.DurationMs = cs * 10;
             // For example, 50 frames with delays adding up to 250 hundredths give 2500 ms and 20
             // fps.

@@ -101,7 +101,7 @@ public static partial class Exporter
             }
         }
         using var video = new VideoReader(src.File);
-        var crop = Capture.Nv12.Even(plan.Crop ?? new RectI(0, 0, video.Width, video.Height),
+        var crop = Nv12.Even(plan.Crop ?? new RectI(0, 0, video.Width, video.Height),
                                      video.Width, video.Height);
         // One NV12 frame at the output size: w×h luma plus half that again for chroma.
         var small = new byte[w * h * 3 / 2];
@@ -136,8 +136,8 @@ public static partial class Exporter
                     fixed (byte* nv12 = small)
                     fixed (byte* bgra = scaled)
                     {
-                        Capture.Nv12.Resize(frame, crop, nv12, w, h, ref scratch);
-                        Capture.Nv12.ToBgra(nv12, nv12 + (long)w * h, w, w, h, bgra, w * 4);
+                        Nv12.Resize(frame, crop, nv12, w, h, ref scratch);
+                        Nv12.ToBgra(nv12, nv12 + (long)w * h, w, w, h, bgra, w * 4);
                         if (learn) { gif.Learn(bgra, w * 4); next = shownAt + spacing; }
                         else gif.Add(bgra, w * 4, due / (double)fps);
                     }

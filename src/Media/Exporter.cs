@@ -220,7 +220,7 @@ public static partial class Exporter
             using var video = new VideoReader(src.File);
             using var audio = sound ? new AudioReader(src.File) : null;
             // The crop is passed through Nv12.Even before frames are resized with it.
-            var crop = Capture.Nv12.Even(plan.Crop ?? new RectI(0, 0, video.Width, video.Height),
+            var crop = Nv12.Even(plan.Crop ?? new RectI(0, 0, video.Width, video.Height),
                                          video.Width, video.Height);
             byte[]? scratch = null;
 
@@ -260,7 +260,7 @@ public static partial class Exporter
                             {
                                 scaled = writer.NewFrame();
                                 scaled.Lock(out var dst, out _, out _);
-                                Capture.Nv12.Resize(frame, crop, (byte*)dst, w, h, ref scratch);
+                                Nv12.Resize(frame, crop, (byte*)dst, w, h, ref scratch);
                                 scaled.Unlock();
                             }
                             writer.WriteVideo(scaled, wrote * 10_000_000L / fps, pace);

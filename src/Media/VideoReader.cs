@@ -114,7 +114,7 @@ public sealed unsafe class VideoReader : IDisposable
             if (span > 0 ? pts + span <= seconds : pts < seconds) continue;
             var pixels = new byte[Width * Height * 4];
             fixed (byte* bgra = pixels)
-                Capture.Nv12.ToBgra(frame.Y, frame.UV, frame.Pitch, Width, Height, bgra, Width * 4);
+                Nv12.ToBgra(frame.Y, frame.UV, frame.Pitch, Width, Height, bgra, Width * 4);
             return pixels;
         }
         return null;

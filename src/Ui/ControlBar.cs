@@ -17,7 +17,6 @@ namespace Reel.Ui
         private readonly Border _discard;
         private readonly StackPanel _micBox;
         private DateTime _discardArmed;
-        private bool _placed;
 
         public event Action PauseClicked, StopClicked, DiscardClicked;
 
@@ -138,7 +137,6 @@ namespace Reel.Ui
             int y = region.Bottom + 8 + b.H <= work.Bottom ? region.Bottom + 8
                 : region.Y - 8 - b.H >= work.Y ? region.Y - 8 - b.H : work.Bottom - b.H - 8;
             Px.Move(this, x, y);
-            _placed = true;
         }
 
         public void Update(RecState state, RecorderStats s)
@@ -164,7 +162,6 @@ namespace Reel.Ui
             {
                 _note.Visibility = Visibility.Collapsed;
             }
-            _ = _placed;
         }
     }
 }

@@ -57,8 +57,8 @@ public sealed class LicencePage : PageBase
             TextAlignment = TextAlignment.Left,
             CharacterCasing = CharacterCasing.Upper
         };
-        _activate = Btn("Activate");
-        _buy = Btn("Buy a licence");
+        _activate = Btn("Enter licence key");
+        _buy = Btn("Buy");
         _check = Btn("Check licence now");
         _deactivate = Btn("Deactivate this PC");
         _manage = Btn("Manage licence online");
@@ -77,14 +77,12 @@ public sealed class LicencePage : PageBase
         _keyPanel = Kit.Stack(12,
             Kit.T("Enter the licence key from your purchase email to use Reel on this PC.", 13, Kit.Dim, wrap: true),
             Line(_key, _activate, _buy));
-        _activate.Content = "Enter licence key";
 
         _ownerPanel = Kit.Stack(0, Line(_check, _deactivate, _manage));
 
         _activate.Click += async (_, _) => await Activate();
         _key.KeyDown += async (_, e) => { if (e.Key == System.Windows.Input.Key.Return) await Activate(); };
         _buy.Click += (_, _) => Open(Licensing.StoreUrl);
-        _buy.Content = "Buy";
         _folder.Click += (_, _) => App.OpenRecordingsFolder();
         _manage.Click += (_, _) => Open(Licensing.ManageUrl);
         _check.Click += async (_, _) => await Check();
@@ -125,18 +123,18 @@ public sealed class LicencePage : PageBase
         _state.Text = Licensing.ShortLabel(st);
         // Green when licensed. Accent while the app can still run, as in the trial. The warning
         // colour once it cannot run.
-        _state.Foreground = st.State == LicenceState.Licensed ? (Brush)Kit.Good : st.CanRun ? Kit.Accent : Kit.Watch;
+        _state.Foreground = st.State == LicenceState.Licensed ? Kit.Good : st.CanRun ? Kit.Accent : Kit.Watch;
 
         // Trial, TrialEnded and Licensed get their own text. Any other state falls to the last
         // arm, which adds that the app has stopped.
         _message.Text = st.State switch
         {
-            _ when st.State == LicenceState.Trial =>
+            LicenceState.Trial =>
                 "Everything is unlocked during the trial, with no watermark on what you record. When it ends, Reel stops working and opens only this page until a licence key is entered.",
-            _ when st.State == LicenceState.TrialEnded =>
+            LicenceState.TrialEnded =>
                 "The trial has ended, so Reel has stopped working: recording, the quick editor, exporting and the library are closed, and Reel's keyboard shortcuts have been given back to Windows. " +
                 "Enter a licence key, or buy one, to carry on. Everything you recorded is still in your recordings folder and plays in any video player.",
-            _ when st.State == LicenceState.Licensed => st.Message,
+            LicenceState.Licensed => st.Message,
             _ => st.Message + " Reel has stopped working until this is put right. Your recordings are still in your recordings folder."
         };
 

@@ -1,11 +1,9 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using Microsoft.Win32;
 using Reel.Capture;
 using Reel.Core;
-using WpfButton = System.Windows.Controls.Button;
-using WpfOpenFolderDialog = Microsoft.Win32.OpenFolderDialog;
-using WpfRegistry = Microsoft.Win32.Registry;
 
 namespace Reel.Ui;
 
@@ -18,10 +16,10 @@ public sealed class SettingsPage : PageBase
     /// </summary>
     private static readonly string[] KeyNames = { "Record a region", "Record a window", "Record the full screen", "Pause and resume" };
     private readonly StackPanel _theme;
-    private readonly WpfButton[] _keyButtons = new WpfButton[4];
+    private readonly Button[] _keyButtons = new Button[4];
     private readonly TextBlock[] _keyNotes = new TextBlock[4];
     private readonly TextBlock _folder = Kit.T("", 13, wrap: true), _patternExample = Kit.T("", 12, Kit.Faint, wrap: true), _about = Kit.T("", 12.5, Kit.Dim, wrap: true);
-    private readonly TextBox _pattern = new() { Width = 300, TextAlignment = System.Windows.TextAlignment.Left }, _warn = new() { Width = 64, MaxLength = 5 };
+    private readonly TextBox _pattern = new() { Width = 300, TextAlignment = TextAlignment.Left }, _warn = new() { Width = 64, MaxLength = 5 };
     private readonly CheckBox _hardware = Kit.Check("Use the graphics card to encode when it can"), _autostart = Kit.Check("Start Reel when I sign in to Windows (in the notification area)");
     /// <summary>
     /// Index of the shortcut slot waiting for a key press, or -1 when none is.
@@ -51,7 +49,7 @@ public sealed class SettingsPage : PageBase
             shortcuts.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
             var label = Kit.T(KeyNames[i]);
             label.VerticalAlignment = VerticalAlignment.Center;
-            _keyButtons[i] = new WpfButton { Style = (Style)Application.Current.FindResource("Ghost"), MinWidth = 170, Margin = new Thickness(0, 4, 0, 4), ToolTip = "Click, then press the new shortcut. Esc cancels, Backspace turns it off." };
+            _keyButtons[i] = new Button { Style = (Style)Application.Current.FindResource("Ghost"), MinWidth = 170, Margin = new Thickness(0, 4, 0, 4), ToolTip = "Click, then press the new shortcut. Esc cancels, Backspace turns it off." };
             _keyButtons[i].Click += (_, _) => Capture(index);
             _keyNotes[i] = Kit.T("", 12, Kit.Dim, wrap: true);
             _keyNotes[i].Margin = new Thickness(14, 0, 0, 0);
@@ -65,13 +63,13 @@ public sealed class SettingsPage : PageBase
         // captured therefore never acts on the button, as Space or Enter would.
         PreviewKeyDown += OnKey;
 
-        var change = new WpfButton { Content = "Change…", Style = (Style)Application.Current.FindResource("Ghost"), Margin = new Thickness(0, 0, 8, 0) };
+        var change = new Button { Content = "Change…", Style = (Style)Application.Current.FindResource("Ghost"), Margin = new Thickness(0, 0, 8, 0) };
         change.Click += (_, _) => ChooseFolder();
-        var useDefault = new WpfButton { Content = "Use Videos\\Reel", Style = (Style)Application.Current.FindResource("Ghost"), Margin = new Thickness(0, 0, 8, 0) };
+        var useDefault = new Button { Content = "Use Videos\\Reel", Style = (Style)Application.Current.FindResource("Ghost"), Margin = new Thickness(0, 0, 8, 0) };
         useDefault.Click += (_, _) => Save(s => s.Folder = "");
-        var open = new WpfButton { Content = "Open", Style = (Style)Application.Current.FindResource("Ghost") };
+        var open = new Button { Content = "Open", Style = (Style)Application.Current.FindResource("Ghost") };
         open.Click += (_, _) => App.OpenRecordingsFolder();
-        var folderButtons = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
+        var folderButtons = new StackPanel { Orientation = Orientation.Horizontal };
         folderButtons.Children.Add(change);
         folderButtons.Children.Add(useDefault);
         folderButtons.Children.Add(open);
@@ -192,7 +190,7 @@ public sealed class SettingsPage : PageBase
         // A modifier on its own keeps the capture open while the user adds the main key. A vk of 0
         // has no virtual-key code to register.
         if (Keys.IsModifier(vk) || vk == 0) return;
-        var m = System.Windows.Input.Keyboard.Modifiers;
+        var m = Keyboard.Modifiers;
         // The bits are the RegisterHotKey modifier flags: Alt 1, Ctrl 2, Shift 4, Win 8. For
         // example, Ctrl+Shift is 6.
         var mods = (m.HasFlag(ModifierKeys.Control) ? Settings.ModCtrl : 0) | (m.HasFlag(ModifierKeys.Alt) ? Settings.ModAlt : 0) | (m.HasFlag(ModifierKeys.Shift) ? Settings.ModShift : 0) | (m.HasFlag(ModifierKeys.Windows) ? Settings.ModWin : 0);
@@ -229,7 +227,7 @@ public sealed class SettingsPage : PageBase
 
     private void ChooseFolder()
     {
-        var dialog = new WpfOpenFolderDialog { Title = "Where should Reel save recordings?", InitialDirectory = Paths.Library(App.Cfg) };
+        var dialog = new OpenFolderDialog { Title = "Where should Reel save recordings?", InitialDirectory = Paths.Library(App.Cfg) };
         // Cancelling the dialog leaves the setting unchanged.
         if (dialog.ShowDialog(Window.GetWindow(this)) != true) return;
         var folder = dialog.FolderName;
@@ -264,7 +262,7 @@ public sealed class SettingsPage : PageBase
     {
         // Start at sign-in counts as on only when a string value named Reel exists. Any registry
         // error is read as off.
-        try { using var k = WpfRegistry.CurrentUser.OpenSubKey(RunKey); return k?.GetValue("Reel") is string; }
+        try { using var k = Registry.CurrentUser.OpenSubKey(RunKey); return k?.GetValue("Reel") is string; }
         catch { return false; }
     }
 
@@ -272,7 +270,7 @@ public sealed class SettingsPage : PageBase
     {
         try
         {
-            using var k = WpfRegistry.CurrentUser.CreateSubKey(RunKey);
+            using var k = Registry.CurrentUser.CreateSubKey(RunKey);
             // The quotes keep a path with spaces as a single argument. --tray is passed on the
             // command line.
             if (on) k.SetValue("Reel", "\"" + Environment.ProcessPath + "\" --tray");
@@ -289,7 +287,7 @@ public sealed class SettingsPage : PageBase
             // Only an installed copy, detected by its uninstaller beside the executable, is
             // enabled, and never when Paths.Overridden is set.
             if (Paths.Overridden || !File.Exists(Path.Combine(AppContext.BaseDirectory, "unins000.exe"))) return;
-            using var k = WpfRegistry.CurrentUser.CreateSubKey(@"Software\Reel");
+            using var k = Registry.CurrentUser.CreateSubKey(@"Software\Reel");
             // The marker is written before start-up is enabled, so this runs once. A user who
             // later turns it off is never switched back on. Errors are ignored.
             if (k.GetValue("AutostartSet") is not null) return;
