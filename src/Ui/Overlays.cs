@@ -17,8 +17,8 @@ namespace Reel.Ui
     /// </summary>
     public abstract class Floating : Window
     {
-        /// <summary>True when capture exclusion could not be applied (old Windows,
-        /// blocked policy). The caller decides what that means for its guarantee.</summary>
+        /// <summary>True once the window is kept out of captures; false where that could not
+        /// be done (old Windows, blocked policy). The caller decides what that means for its guarantee.</summary>
         public bool Hidden { get; private set; }
 
         protected Floating(bool clickThrough, bool hideFromCapture)
