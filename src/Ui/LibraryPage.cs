@@ -81,11 +81,9 @@ public sealed class LibraryPage : PageBase
         if (tags.Count > 0)
             foreach (var t in new[] { "" }.Concat(tags))
             {
-                // Each pill's click handler uses its own tag value.
-                var tag = t;
                 var pill = new RadioButton { Content = t == "" ? "All" : t, Style = (Style)Application.Current.FindResource("Pill"),
                                              GroupName = "LibraryTags", IsChecked = t == _tag, Margin = new Thickness(0, 0, 0, 6) };
-                pill.Click += (_, _) => { _tag = tag; _shown = 60; Reload(); };
+                pill.Click += (_, _) => { _tag = t; _shown = 60; Reload(); };
                 _tags.Children.Add(pill);
             }
 
